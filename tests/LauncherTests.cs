@@ -28,7 +28,8 @@ namespace AzurikLauncher.Tests {
 
         static Form NewLauncher(string source = null) { var form = (Form)Activator.CreateInstance(LauncherType); if (source != null) Get<TextBox>(form, "gameSource").Text = source; return form; }
         static T Get<T>(Form form, string field) { return (T)LauncherType.GetField(field, Private).GetValue(form); }
-        static string GameFolder(Form form) { return Path.GetDirectoryName((string)LauncherType.GetProperty("GamePath", Private).GetValue(form)); }
+        static string GamePath(Form form) { return (string)LauncherType.GetProperty("GamePath", Private).GetValue(form); }
+        static string GameFolder(Form form) { return Path.GetDirectoryName(GamePath(form)); }
         static object Call(string method, params object[] args) { return LauncherType.GetMethod(method, Private).Invoke(null, args); }
         static string Ini(string text, string section, string key) { return (string)Call("Ini", text, section, key, "?"); }
         static void Write(string path, string text) { Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, text); }
@@ -186,7 +187,7 @@ namespace AzurikLauncher.Tests {
             Assert.StartsWith("No se encontró ", Answering(() => Click(form, "Guardar y jugar")).Single());
             Assert.False(form.IsDisposed);
             string folder = GameFolder(form), gameLog = Path.Combine(folder, "game.log");
-            File.Copy(Path.Combine(Stubs, "game"), Path.Combine(folder, Path.GetFileName((string)LauncherType.GetProperty("GamePath", Private).GetValue(form))));
+            File.Copy(Path.Combine(Stubs, "game"), GamePath(form));
             Get<CheckBox>(form, "diagnostic").Checked = true;
             Click(form, "Guardar y jugar");
             Assert.True(form.IsDisposed);

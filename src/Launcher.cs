@@ -184,7 +184,7 @@ namespace AzurikLauncher {
             var box = (TextBox)sender; Keys key = e.KeyCode; string value;
             // Delete stores "NONE" to unbind the action instead of binding Delete itself.
             if (key == Keys.Delete) value = "NONE";
-            else if ((key >= Keys.A && key <= Keys.Z) || (key >= Keys.D0 && key <= Keys.D9) || (key >= Keys.NumPad0 && key <= Keys.NumPad9)) value = (key >= Keys.D0 && key <= Keys.D9) ? ((int)key - 48).ToString() : ((int)key >= 96 ? ((int)key - 96).ToString() : key.ToString());
+            else if ((key >= Keys.A && key <= Keys.Z) || (key >= Keys.D0 && key <= Keys.D9) || (key >= Keys.NumPad0 && key <= Keys.NumPad9)) value = (key >= Keys.D0 && key <= Keys.D9) ? (key - Keys.D0).ToString() : (key >= Keys.NumPad0 ? (key - Keys.NumPad0).ToString() : key.ToString());
             else {
                 var map = new System.Collections.Generic.Dictionary<Keys, string> { { Keys.Space, "SPACE" }, { Keys.Return, "ENTER" }, { Keys.Back, "BACKSPACE" }, { Keys.Tab, "TAB" }, { Keys.ShiftKey, "SHIFT" }, { Keys.ControlKey, "CTRL" }, { Keys.Menu, "ALT" }, { Keys.Up, "UP" }, { Keys.Down, "DOWN" }, { Keys.Left, "LEFT" }, { Keys.Right, "RIGHT" } };
                 // Keys without a name are stored as their hex virtual-key code, so F1 (0x70)

@@ -117,7 +117,7 @@ namespace AzurikLauncher {
             AddText(grid, 14, "Los filtros se aplican a la imagen final. Se leen al arrancar el juego.");
             AddText(grid, 15, "Para un tamaño personalizado, indica anchura y altura; 0 en ambos usa el escritorio.");
             var profile = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
-            foreach (string name in new[] { "Original", "Equilibrado", "Calidad" }) { string selected = name; var button = new Button { Text = name, AutoSize = true }; button.Click += (s, e) => ApplyProfile(selected); profile.Controls.Add(button); }
+            foreach (string name in new[] { "Original", "Equilibrado", "Calidad" }) { var button = new Button { Text = name, AutoSize = true }; button.Click += (s, e) => ApplyProfile(name); profile.Controls.Add(button); }
             grid.Controls.Add(profile, 0, 16); grid.SetColumnSpan(profile, 2); var restore = new Button { Text = "Restaurar gráficos", Dock = DockStyle.Fill }; restore.Click += (s, e) => ApplyProfile("Restaurar"); Add(grid, 17, "Valores recomendados", restore);
             diagnostic.Text = "Registrar tiempos por fotograma"; Add(grid, 18, "Diagnóstico opcional", diagnostic);
             return page;

@@ -21,7 +21,7 @@ namespace AzurikLauncher {
         readonly NumericUpDown width = new NumericUpDown(), height = new NumericUpDown(), scale = new NumericUpDown(), fps = new NumericUpDown(), sharpen = new NumericUpDown();
         readonly NumericUpDown brightness = new NumericUpDown(), contrast = new NumericUpDown(), saturation = new NumericUpDown();
         readonly NumericUpDown deadzone = new NumericUpDown(), sensitivityX = new NumericUpDown(), sensitivityY = new NumericUpDown(), vibration = new NumericUpDown();
-        readonly CheckBox diagnostic = new CheckBox(), largeText = new CheckBox(), vsync = new CheckBox(), aa = new CheckBox(), nearest = new CheckBox(), invert = new CheckBox(), invertY = new CheckBox();
+        readonly CheckBox diagnostic = new CheckBox(), largeText = new CheckBox(), vsync = new CheckBox(), antialiasing = new CheckBox(), nearest = new CheckBox(), invertX = new CheckBox(), invertY = new CheckBox();
         /// <summary>
         /// padIds and padNames are parallel, with 16 entries each. The position in these arrays is
         /// the physical button number stored in the [gamepad] section.
@@ -110,7 +110,7 @@ namespace AzurikLauncher {
             InitNumber(width, 0, 7680, 0); InitNumber(height, 0, 4320, 0); InitNumber(scale, 50, 200, 100); InitNumber(fps, 0, 240, 60); InitNumber(sharpen, 0, 100, 20);
             InitNumber(brightness, 50, 150, 100); InitNumber(contrast, 50, 150, 100); InitNumber(saturation, 0, 150, 100);
             Add(grid, 0, "Modo de pantalla", mode); Add(grid, 1, "Anchura (0 = escritorio)", width); Add(grid, 2, "Altura (0 = escritorio)", height); Add(grid, 3, "Resolución interna (%)", scale); Add(grid, 4, "Límite de FPS (0 = sin límite)", fps); Add(grid, 5, "Filtro anisotrópico", aniso);
-            vsync.Text = "Activada"; aa.Text = "Activado"; nearest.Text = "Píxel nítido (sin filtro bilineal)"; Add(grid, 6, "Sincronización vertical", vsync); Add(grid, 7, "Suavizado de bordes", aa); Add(grid, 8, "Nitidez (0–100)", sharpen);
+            vsync.Text = "Activada"; antialiasing.Text = "Activado"; nearest.Text = "Píxel nítido (sin filtro bilineal)"; Add(grid, 6, "Sincronización vertical", vsync); Add(grid, 7, "Suavizado de bordes", antialiasing); Add(grid, 8, "Nitidez (0–100)", sharpen);
             upscale.DropDownStyle = ComboBoxStyle.DropDownList; upscale.Items.AddRange(new object[] { "Bilineal (rápido)", "Píxel nítido", "Bicúbico (suave)" }); Add(grid, 9, "Reescalado", upscale);
             Add(grid, 10, "Brillo (100 = original)", brightness); Add(grid, 11, "Contraste (100 = original)", contrast); Add(grid, 12, "Saturación (100 = original)", saturation);
             AddText(grid, 13, "Resolución interna: 100% es el valor normal; 75% puede mejorar el rendimiento.");
@@ -130,7 +130,7 @@ namespace AzurikLauncher {
         void ApplyProfile(string name) {
             scale.Value = name == "Calidad" ? 150 : 100;
             aniso.SelectedIndex = name == "Original" ? 0 : name == "Calidad" ? 4 : 3;
-            aa.Checked = name != "Original";
+            antialiasing.Checked = name != "Original";
             sharpen.Value = name == "Original" ? 0 : 20;
             upscale.SelectedIndex = 0;
             brightness.Value = contrast.Value = saturation.Value = 100;
@@ -144,7 +144,7 @@ namespace AzurikLauncher {
             // Eight fixed rows come before the one row per key binding.
             var grid = Grid(8 + ids.Length); page.Controls.Add(grid);
             InitNumber(deadzone, 0, 30000, 6000); deadzone.Increment = 500; Add(grid, 0, "Zona muerta del mando", deadzone);
-            invert.Text = "Invertir giro lateral de cámara"; Add(grid, 1, "Cámara", invert);
+            invertX.Text = "Invertir giro lateral de cámara"; Add(grid, 1, "Cámara", invertX);
             invertY.Text = "Invertir giro vertical"; Add(grid, 2, "Cámara vertical", invertY);
             InitNumber(sensitivityX, 25, 200, 100); InitNumber(sensitivityY, 25, 200, 100); InitNumber(vibration, 0, 100, 100);
             Add(grid, 3, "Sensibilidad horizontal (%)", sensitivityX); Add(grid, 4, "Sensibilidad vertical (%)", sensitivityY); Add(grid, 5, "Intensidad de vibración (%)", vibration);
@@ -229,10 +229,10 @@ namespace AzurikLauncher {
             // When upscale_filter is absent, its default comes from nearest_upscale (true gives
             // 1). The throwaway NumericUpDown only supplies the 0–2 clamp range, so a stored 5
             // loads as 2.
-            vsync.Checked = Toml(toml, "vsync", "true") == "true"; aa.Checked = Toml(toml, "post_antialiasing", "true") == "true"; brightness.Value = Num(Toml(toml, "post_brightness", "100"), 100, brightness); contrast.Value = Num(Toml(toml, "post_contrast", "100"), 100, contrast); saturation.Value = Num(Toml(toml, "post_saturation", "100"), 100, saturation); sharpen.Value = Num(Toml(toml, "post_sharpen", "20"), 20, sharpen); nearest.Checked = Toml(toml, "nearest_upscale", "false") == "true"; upscale.SelectedIndex = (int)Num(Toml(toml, "upscale_filter", nearest.Checked ? "1" : "0"), 0, new NumericUpDown { Minimum = 0, Maximum = 2 }); diagnostic.Checked = Toml(toml, "diagnostic_frames", "false") == "true";
+            vsync.Checked = Toml(toml, "vsync", "true") == "true"; antialiasing.Checked = Toml(toml, "post_antialiasing", "true") == "true"; brightness.Value = Num(Toml(toml, "post_brightness", "100"), 100, brightness); contrast.Value = Num(Toml(toml, "post_contrast", "100"), 100, contrast); saturation.Value = Num(Toml(toml, "post_saturation", "100"), 100, saturation); sharpen.Value = Num(Toml(toml, "post_sharpen", "20"), 20, sharpen); nearest.Checked = Toml(toml, "nearest_upscale", "false") == "true"; upscale.SelectedIndex = (int)Num(Toml(toml, "upscale_filter", nearest.Checked ? "1" : "0"), 0, new NumericUpDown { Minimum = 0, Maximum = 2 }); diagnostic.Checked = Toml(toml, "diagnostic_frames", "false") == "true";
             // A missing invert_horizontal counts as inverted, and any value other than "0" counts
             // as on.
-            deadzone.Value = Num(Ini(ini, "controller", "deadzone", "6000"), 6000, deadzone); invert.Checked = Ini(ini, "camera", "invert_horizontal", "1") != "0"; invertY.Checked = Ini(ini, "camera", "invert_vertical", "0") != "0"; sensitivityX.Value = Num(Ini(ini, "camera", "sensitivity_horizontal", "100"), 100, sensitivityX); sensitivityY.Value = Num(Ini(ini, "camera", "sensitivity_vertical", "100"), 100, sensitivityY); vibration.Value = Num(Ini(ini, "controller", "vibration", "100"), 100, vibration);
+            deadzone.Value = Num(Ini(ini, "controller", "deadzone", "6000"), 6000, deadzone); invertX.Checked = Ini(ini, "camera", "invert_horizontal", "1") != "0"; invertY.Checked = Ini(ini, "camera", "invert_vertical", "0") != "0"; sensitivityX.Value = Num(Ini(ini, "camera", "sensitivity_horizontal", "100"), 100, sensitivityX); sensitivityY.Value = Num(Ini(ini, "camera", "sensitivity_vertical", "100"), 100, sensitivityY); vibration.Value = Num(Ini(ini, "controller", "vibration", "100"), 100, vibration);
             // Each stored gamepad value is a physical button number from -1 to 15, and the combo
             // index is that value plus one, because item 0 is "Desactivado". Values outside the
             // range are clamped: -5 becomes -1 (disabled) and 20 becomes 15. A missing or
@@ -280,13 +280,13 @@ namespace AzurikLauncher {
                 // String values are written in single quotes, which Toml() strips again on load.
                 toml = SetToml(toml, "game_language", language.SelectedIndex == 1 ? "'es-ES'" : "'en'");
                 var values = new System.Collections.Generic.Dictionary<string, string> {
-                    { "display_mode", "'" + (mode.SelectedIndex == 1 ? "fullscreen" : mode.SelectedIndex == 2 ? "windowed" : "borderless") + "'" }, { "width", width.Value.ToString(CultureInfo.InvariantCulture) }, { "height", height.Value.ToString(CultureInfo.InvariantCulture) }, { "render_percent", scale.Value.ToString(CultureInfo.InvariantCulture) }, { "fps_cap", fps.Value.ToString(CultureInfo.InvariantCulture) }, { "anisotropic_filtering", new[] { "0", "2", "4", "8", "16" }[aniso.SelectedIndex < 0 ? 0 : aniso.SelectedIndex] }, { "vsync", vsync.Checked ? "true" : "false" }, { "post_antialiasing", aa.Checked ? "true" : "false" }, { "post_sharpen", sharpen.Value.ToString(CultureInfo.InvariantCulture) }, { "post_brightness", brightness.Value.ToString(CultureInfo.InvariantCulture) }, { "post_contrast", contrast.Value.ToString(CultureInfo.InvariantCulture) }, { "post_saturation", saturation.Value.ToString(CultureInfo.InvariantCulture) }, { "nearest_upscale", upscale.SelectedIndex == 1 ? "true" : "false" }, { "upscale_filter", Math.Max(0, upscale.SelectedIndex).ToString(CultureInfo.InvariantCulture) }, { "diagnostic_frames", diagnostic.Checked ? "true" : "false" }
+                    { "display_mode", "'" + (mode.SelectedIndex == 1 ? "fullscreen" : mode.SelectedIndex == 2 ? "windowed" : "borderless") + "'" }, { "width", width.Value.ToString(CultureInfo.InvariantCulture) }, { "height", height.Value.ToString(CultureInfo.InvariantCulture) }, { "render_percent", scale.Value.ToString(CultureInfo.InvariantCulture) }, { "fps_cap", fps.Value.ToString(CultureInfo.InvariantCulture) }, { "anisotropic_filtering", new[] { "0", "2", "4", "8", "16" }[aniso.SelectedIndex < 0 ? 0 : aniso.SelectedIndex] }, { "vsync", vsync.Checked ? "true" : "false" }, { "post_antialiasing", antialiasing.Checked ? "true" : "false" }, { "post_sharpen", sharpen.Value.ToString(CultureInfo.InvariantCulture) }, { "post_brightness", brightness.Value.ToString(CultureInfo.InvariantCulture) }, { "post_contrast", contrast.Value.ToString(CultureInfo.InvariantCulture) }, { "post_saturation", saturation.Value.ToString(CultureInfo.InvariantCulture) }, { "nearest_upscale", upscale.SelectedIndex == 1 ? "true" : "false" }, { "upscale_filter", Math.Max(0, upscale.SelectedIndex).ToString(CultureInfo.InvariantCulture) }, { "diagnostic_frames", diagnostic.Checked ? "true" : "false" }
                 };
                 foreach (var pair in values) toml = SetToml(toml, pair.Key, pair.Value);
                 string ini = File.Exists(ControlsPath) ? File.ReadAllText(ControlsPath) : "";
                 foreach (var pair in keys) ini = SetIni(ini, "keyboard", pair.Key, pair.Value.Text);
                 ini = SetIni(ini, "controller", "deadzone", deadzone.Value.ToString(CultureInfo.InvariantCulture));
-                ini = SetIni(ini, "camera", "invert_horizontal", invert.Checked ? "1" : "0");
+                ini = SetIni(ini, "camera", "invert_horizontal", invertX.Checked ? "1" : "0");
                 ini = SetIni(ini, "camera", "invert_vertical", invertY.Checked ? "1" : "0");
                 ini = SetIni(ini, "camera", "sensitivity_horizontal", sensitivityX.Value.ToString(CultureInfo.InvariantCulture));
                 ini = SetIni(ini, "camera", "sensitivity_vertical", sensitivityY.Value.ToString(CultureInfo.InvariantCulture));
@@ -312,8 +312,8 @@ namespace AzurikLauncher {
         /// on a thread-pool thread.
         /// </summary>
         int RunSetup() {
-            var starting = new ProcessStartInfo { FileName = "cmd.exe", Arguments = File.Exists(GamePath) ? "/d /c Preparar-Traduccion.bat" : "/d /c build.bat", WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var log = new StreamWriter(Path.Combine(root, "setup.log"), false, new UTF8Encoding(false))) using (var process = new Process { StartInfo = starting }) {
+            var start = new ProcessStartInfo { FileName = "cmd.exe", Arguments = File.Exists(GamePath) ? "/d /c Preparar-Traduccion.bat" : "/d /c build.bat", WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var log = new StreamWriter(Path.Combine(root, "setup.log"), false, new UTF8Encoding(false))) using (var process = new Process { StartInfo = start }) {
                 // stdout and stderr events arrive on separate threads, so the gate lock serializes
                 // writes to the log. setup.log is overwritten on every run.
                 object gate = new object(); process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (gate) { log.WriteLine(e.Data); log.Flush(); } }; process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (gate) { log.WriteLine(e.Data); log.Flush(); } }; process.Start(); process.BeginOutputReadLine(); process.BeginErrorReadLine(); process.WaitForExit(); return process.ExitCode;

@@ -61,7 +61,7 @@ namespace AzurikLauncher.Tests {
                 Assert.Equal(1, Get<ComboBox>(form, "language").SelectedIndex);
                 Assert.Equal(200, Get<NumericUpDown>(form, "scale").Value);
                 Assert.Equal(0, Get<ComboBox>(form, "aniso").SelectedIndex);
-                Assert.False(Get<CheckBox>(form, "invert").Checked);
+                Assert.False(Get<CheckBox>(form, "invertX").Checked);
                 Assert.Equal("Q", Get<Dictionary<string, TextBox>>(form, "keys")["a"].Text);
                 Assert.Equal(0, Get<ComboBox[]>(form, "padButtons")[8].SelectedIndex);
             }
@@ -126,7 +126,7 @@ namespace AzurikLauncher.Tests {
                 Get<ComboBox>(form, "mode").SelectedIndex = 2; Get<NumericUpDown>(form, "width").Value = 1280; Get<NumericUpDown>(form, "height").Value = 720; Get<ComboBox>(form, "upscale").SelectedIndex = 1;
                 Click(form, "Guardar");
                 Click(form, "Original");
-                Assert.Equal(0, Get<ComboBox>(form, "aniso").SelectedIndex); Assert.False(Get<CheckBox>(form, "aa").Checked); Assert.Equal(0, Get<NumericUpDown>(form, "sharpen").Value);
+                Assert.Equal(0, Get<ComboBox>(form, "aniso").SelectedIndex); Assert.False(Get<CheckBox>(form, "antialiasing").Checked); Assert.Equal(0, Get<NumericUpDown>(form, "sharpen").Value);
                 Click(form, "Restaurar gráficos");
                 Assert.Equal(3, Get<ComboBox>(form, "aniso").SelectedIndex); Assert.Equal(0, Get<ComboBox>(form, "mode").SelectedIndex); Assert.Equal(0, Get<NumericUpDown>(form, "width").Value);
             }

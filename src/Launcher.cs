@@ -161,9 +161,9 @@ namespace AzurikLauncher {
             AddText(grid, 0, "Para cada acción del juego, elige el botón físico que la activa.");
             // Item 0 is the disabled entry, and padNames follows in padIds order, so item k+1
             // stands for physical button k.
-            for (int i = 0; i < 16; i++) { var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }; box.Items.Add("Desactivado"); box.Items.AddRange(padNames); padButtons[i] = box; Add(grid, i + 1, padNames[i], box); }
+            for (int i = 0; i < padIds.Length; i++) { var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }; box.Items.Add("Desactivado"); box.Items.AddRange(padNames); padButtons[i] = box; Add(grid, i + 1, padNames[i], box); }
             // Selecting index i+1 maps every action to its own physical button.
-            var restore = new Button { Text = "Restaurar mando", Dock = DockStyle.Fill }; restore.Click += (s, e) => { for (int i = 0; i < 16; i++) padButtons[i].SelectedIndex = i + 1; }; grid.Controls.Add(restore, 0, 17); grid.SetColumnSpan(restore, 2);
+            var restore = new Button { Text = "Restaurar mando", Dock = DockStyle.Fill }; restore.Click += (s, e) => { for (int i = 0; i < padIds.Length; i++) padButtons[i].SelectedIndex = i + 1; }; grid.Controls.Add(restore, 0, 17); grid.SetColumnSpan(restore, 2);
             return page;
         }
         /// <summary>
@@ -237,7 +237,7 @@ namespace AzurikLauncher {
             // index is that value plus one, because item 0 is "Desactivado". Values outside the
             // range are clamped: -5 becomes -1 (disabled) and 20 becomes 15. A missing or
             // unparsable entry falls back to i, which maps the button to itself.
-            for (int i = 0; i < 16; i++) { int value; if (!int.TryParse(Ini(ini, "gamepad", padIds[i], i.ToString()), out value)) value = i; padButtons[i].SelectedIndex = Math.Max(-1, Math.Min(15, value)) + 1; }
+            for (int i = 0; i < padIds.Length; i++) { int value; if (!int.TryParse(Ini(ini, "gamepad", padIds[i], i.ToString()), out value)) value = i; padButtons[i].SelectedIndex = Math.Max(-1, Math.Min(15, value)) + 1; }
             for (int i = 0; i < ids.Length; i++) keys[ids[i]].Text = Ini(ini, "keyboard", ids[i], defaults[i]);
         }
         /// <summary>
@@ -293,7 +293,7 @@ namespace AzurikLauncher {
                 ini = SetIni(ini, "controller", "vibration", vibration.Value.ToString(CultureInfo.InvariantCulture));
                 // This reverses the load mapping: combo index 0 is saved as -1 (disabled) and
                 // index k+1 as physical button k.
-                for (int i = 0; i < 16; i++) ini = SetIni(ini, "gamepad", padIds[i], (padButtons[i].SelectedIndex - 1).ToString(CultureInfo.InvariantCulture));
+                for (int i = 0; i < padIds.Length; i++) ini = SetIni(ini, "gamepad", padIds[i], (padButtons[i].SelectedIndex - 1).ToString(CultureInfo.InvariantCulture));
                 // settings.toml is written before controles.ini. If the second write throws, the
                 // first one is already saved and the status line is not updated.
                 WriteFile(SettingsPath, toml); WriteFile(ControlsPath, ini); status.Text = "Opciones guardadas.";

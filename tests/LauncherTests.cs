@@ -22,7 +22,7 @@ namespace AzurikLauncher.Tests {
         static LauncherTests() { Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH")); }
         public LauncherTests() { Dispose(); File.WriteAllText(Copy, "iso"); }
         public void Dispose() {
-            foreach (var name in new[] { "copy.iso", "game-source.txt", "controles.ini", "setup.log", "build.bat", "Preparar-Traduccion.bat" }) File.Delete(Path.Combine(Root, name));
+            foreach (var path in new[] { Copy, SourceFile, Controls, Log, Path.Combine(Root, "build.bat"), Path.Combine(Root, "Preparar-Traduccion.bat") }) File.Delete(path);
             if (Directory.Exists(Path.Combine(Root, "out"))) Directory.Delete(Path.Combine(Root, "out"), true);
         }
 
